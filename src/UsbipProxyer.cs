@@ -76,7 +76,7 @@ namespace WindowsFormsApplication1
                 {
                     Util.outmsg("close real server client");
                     realserverclosed = true;
-                    usbiprealclient.Close();
+                    usbiprealclient?.Close();
                     break;
                 }
             }
@@ -456,7 +456,7 @@ namespace WindowsFormsApplication1
                 {
                     //已知setup 且第四位为0x03表明设置选择设备是
                     int toread = offset;
-                    while (offset < toread + UsbDeviceStructSize)
+                    while (offset < toread + 8 + UsbDeviceStructSize)//OP_REP_IMPORT是8字节头加设备
                     {
                         offset += usbiprealclient.GetStream().Read(writebackbuf, offset, UsbDeviceStructSize);
                     }

@@ -284,12 +284,12 @@ namespace WindowsFormsApplication1
 
         public static string getexefile()
         {
-            return Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName);
+            return Path.GetFileName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         }
 
         public static string getexefile_withdir()
         {
-            return Process.GetCurrentProcess().MainModule.FileName;
+            return System.Reflection.Assembly.GetExecutingAssembly().Location;
         }
 
         public static string getdocumentdir()
@@ -310,7 +310,7 @@ namespace WindowsFormsApplication1
 
         public static string getexedir()
         {
-            return Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            return Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         }
 
         public static bool checkisimg(string f)
@@ -332,7 +332,7 @@ namespace WindowsFormsApplication1
 
         internal static string getexeversion()
         {
-            return Process.GetCurrentProcess().MainModule.FileVersionInfo.ToString();
+            return FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).ToString();
         }
 
         internal static string getdatetime()
