@@ -59,7 +59,7 @@ namespace WindowsFormsApplication1
             this.textBoxmb.Size = new System.Drawing.Size(600, 180);
             this.textBoxmb.TabIndex = 1;
             this.textBoxmb.WordWrap = false;
-            this.textBoxmb.TextChanged += new System.EventHandler(this.textBoxmb_TextChanged);
+            this.textBoxmb.TextChanged += new System.EventHandler(this.textBoxmbordata_TextChanged);
             //
             // label2
             //
@@ -78,7 +78,7 @@ namespace WindowsFormsApplication1
             this.textBoxdata.ScrollBars = System.Windows.Forms.ScrollBars.Both;
             this.textBoxdata.Size = new System.Drawing.Size(600, 120);
             this.textBoxdata.TabIndex = 3;
-            this.textBoxdata.TextChanged += new System.EventHandler(this.textBoxmb_TextChanged);
+            this.textBoxdata.TextChanged += new System.EventHandler(this.textBoxmbordata_TextChanged);
             //
             // buttonpreview
             //

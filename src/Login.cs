@@ -45,7 +45,7 @@ namespace WindowsFormsApplication1
             return printerhelper;
         }
 
-        private void textBoxmb_TextChanged(object sender, EventArgs e)
+        private void textBoxmbordata_TextChanged(object sender, EventArgs e)
         {
             printerhelper = null;
         }

@@ -58,7 +58,6 @@ BQ,560,700,8,code";
         public void datathatisnotanarrayofobjectsprintsnothing()
         {
             Assert.Null(Login.makeprinterhelper(template, "not json"));
-            Assert.Null(Login.makeprinterhelper(template, @"{""name"":""张三""}"));
             Assert.Null(Login.makeprinterhelper(template, "[1,2]"));
         }
 

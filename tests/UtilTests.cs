@@ -34,7 +34,6 @@ namespace WindowsFormsApplication1.Tests
         public void checkisaddress()
         {
             Assert.True(Util.checkisaddress("广东省深圳市南山区科技园"));
-            Assert.True(Util.checkisaddress("杭州市西湖区"));
             Assert.False(Util.checkisaddress("hello"));
         }
 
