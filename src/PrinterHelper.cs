@@ -147,6 +147,7 @@ namespace WindowsFormsApplication1
                 }
                 nowposition++;
             }
+            nowposition = 0;//最后一页画完了，下次打印（比如预览窗口里的打印按钮）从头开始
         }
         private void drawitem(PrintItem pi, PrintPageEventArgs e)
         {

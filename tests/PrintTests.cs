@@ -52,6 +52,9 @@ BQ,560,700,8,code";
             Assert.True(qrcodepixels > 1000);
             Assert.False(drawpage(helper, out qrcodepixels));
             Assert.True(qrcodepixels > 1000);
+            //预览画完两页后，预览窗口里的打印按钮从第一页再打
+            Assert.True(drawpage(helper, out qrcodepixels));
+            Assert.True(qrcodepixels > 1000);
         }
 
         [Fact]
