@@ -5,12 +5,14 @@ namespace WindowsFormsApplication1
 {
     public class RunCommond {
         static object lockobj = new object();
+        static object stdoutlock = new object();//输出和错误两个回调在不同线程上拼同一个stdout
         static string stdout;
         static void p_OutputDataReceived(Object sender, DataReceivedEventArgs e)
         {
             if (e.Data != null)
             {
-                stdout = stdout + e.Data + "\n";
+                lock (stdoutlock)
+                    stdout = stdout + e.Data + "\n";
             }
         }
         public static string runcommoand(string cmd, string args)

@@ -74,6 +74,8 @@ namespace WindowsFormsApplication1.Tests
         public void runcommoandreturnstheoutput()
         {
             Assert.Equal("hello\n", RunCommond.runcommoand("echo", "hello"));
+            //输出和错误同时写，一行也不能丢
+            Assert.Equal(10000, RunCommond.runcommoand("sh", "-c \"seq 5000 & seq 5000 >&2; wait\"").Split('\n').Length - 1);
         }
 
         //本机上的http服务，代替打印服务的网站
