@@ -42,6 +42,7 @@ namespace WindowsFormsApplication1
         static public void initlisener(string boxip)
         {
             UsbipProxyer.boxip = boxip;
+            stoped = false;
             
             System.Net.IPAddress ipa = new System.Net.IPAddress(new byte[] { 127, 0, 0, 1 });
             if (listener == null)
@@ -55,7 +56,7 @@ namespace WindowsFormsApplication1
                 Util.outmsg("use old listener, ignore start");
             }
             
-            if(workingthread==null)
+            if(workingthread==null || !workingthread.IsAlive)//stoplisener后线程已经结束，结束的线程不能再Start
                workingthread = new Thread(workingcircle);
             if(!workingthread.IsAlive)
             workingthread.Start();
@@ -107,6 +108,8 @@ namespace WindowsFormsApplication1
                 }
                 if (stoped) return;
                 usbipclient = listener.AcceptTcpClient();
+                realserverclosed = false;//上一个连接关过真实服务器的话，新连接还要先跟真实服务器握手
+                usbiprealclient = null;//关掉的连接不能再用
 
                 Util.outmsg("收到连接" + usbipclient.Client.RemoteEndPoint.ToString());
                 while (true)
@@ -124,7 +127,7 @@ namespace WindowsFormsApplication1
                     }
                     try
                     {
-                        int readsize = usbipclient.GetStream().Read(readbuf, 0, readbuf.Length);
+                        int readsize = readmessage(usbipclient.GetStream(), readbuf);
                         if (readsize == 0)
                         {
                             if (Util.GetTcpState(usbipclient) != System.Net.NetworkInformation.TcpState.Established)
@@ -336,14 +339,43 @@ namespace WindowsFormsApplication1
         static private Byte[] readboxresponse(TcpClient boxclient)
         {
             Byte[] header = new Byte[4];
-            boxclient.GetStream().Read(header, 0, 4);
+            readfull(boxclient.GetStream(), header, 0, 4);
 
             int totalsize = Util.decodenetworkint(header, 0);
             Byte[] data = new Byte[totalsize + 8];
             Array.Copy(header, data, 4);
             int havereaded = 4;
-            boxclient.GetStream().Read(data, havereaded, 4 + totalsize);
+            readfull(boxclient.GetStream(), data, havereaded, 4 + totalsize);
             return data;
+        }
+
+        //读满count字节，一个包可能分几次到；对端关了就抛异常
+        static private void readfull(System.IO.Stream stream, Byte[] buf, int offset, int count)
+        {
+            while (count > 0)
+            {
+                int readsize = stream.Read(buf, offset, count);
+                if (readsize == 0) throw new System.IO.EndOfStreamException();
+                offset += readsize;
+                count -= readsize;
+            }
+        }
+
+        //从usbip客户端读一个完整的请求：OP_REQ_DEVLIST 8字节，OP_REQ_IMPORT 40字节，USBIP_CMD 48字节头，OUT方向的CMD_SUBMIT后面跟数据
+        //一个请求可能分几次到，几个请求也可能一次到
+        static private int readmessage(System.IO.Stream stream, Byte[] readbuf)
+        {
+            int readsize = stream.Read(readbuf, 0, 4);
+            if (readsize == 0) return 0;
+            readfull(stream, readbuf, readsize, 4 - readsize);
+            int len = readbuf[0] == 1 ? (readbuf[3] == 3 ? 40 : 8) : 48;//OP请求以版本0x0111开头
+            readfull(stream, readbuf, 4, len - 4);
+            if (Util.decodenetworkint(readbuf, 0) == 1 && Util.decodenetworkint(readbuf, 12) == 0)
+            {
+                readfull(stream, readbuf, 48, Util.decodenetworkint(readbuf, 24));
+                len += Util.decodenetworkint(readbuf, 24);
+            }
+            return len;
         }
 
 
@@ -422,7 +454,7 @@ namespace WindowsFormsApplication1
                 {
                     while (offset < 8)
                     {
-                        offset += usbiprealclient.GetStream().Read(writebackbuf, 0, 8 - offset);
+                        offset += usbiprealclient.GetStream().Read(writebackbuf, offset, 8 - offset);
                     }
 
                     while (offset < 12)
@@ -436,17 +468,17 @@ namespace WindowsFormsApplication1
                         int toread = offset;
                         while (offset < toread + UsbDeviceStructSize)
                         {
-                            offset += usbiprealclient.GetStream().Read(writebackbuf, offset, UsbDeviceStructSize);
+                            offset += usbiprealclient.GetStream().Read(writebackbuf, offset, toread + UsbDeviceStructSize - offset);
                         }
 
-                        int interfacelen = writebackbuf[12 + UsbDeviceStructSize - 1] & 255;
+                        int interfacelen = writebackbuf[offset - 1] & 255;//本设备的bNumInterfaces
                         Util.outmsg("device " + i + " have " + interfacelen + " interfaces");
                         for (int j = 0; j < interfacelen; j++)
                         {
                             toread = offset;
                             while (offset < toread + UsbInterfaceStructSize)
                             {
-                                offset += usbiprealclient.GetStream().Read(writebackbuf, offset, UsbInterfaceStructSize);
+                                offset += usbiprealclient.GetStream().Read(writebackbuf, offset, toread + UsbInterfaceStructSize - offset);
                             }
                         }
 
@@ -458,13 +490,20 @@ namespace WindowsFormsApplication1
                     int toread = offset;
                     while (offset < toread + 8 + UsbDeviceStructSize)//OP_REP_IMPORT是8字节头加设备
                     {
-                        offset += usbiprealclient.GetStream().Read(writebackbuf, offset, UsbDeviceStructSize);
+                        offset += usbiprealclient.GetStream().Read(writebackbuf, offset, toread + 8 + UsbDeviceStructSize - offset);
                     }
                 }
             }
             else
             {
                 offset += usbiprealclient.GetStream().Read(writebackbuf, 0, writebackbuf.Length);
+                //USBIP_RET是48字节头，IN方向的后面跟actual_length字节数据，可能分几次到
+                while (offset < 48 || Util.decodenetworkint(readbuf, 12) == 1 && offset < 48 + Util.decodenetworkint(writebackbuf, 24))
+                {
+                    int readsize = usbiprealclient.GetStream().Read(writebackbuf, offset, writebackbuf.Length - offset);
+                    if (readsize == 0) throw new System.IO.EndOfStreamException();
+                    offset += readsize;
+                }
             }
 
             return writebackbuf.Take(offset).ToArray();

@@ -1,6 +1,7 @@
 // Stand-in for the USB box, a networked device with a USB printer behind it, which can't be had here.
 // It listens on 127.0.0.1 only:
-// - port 3240, a USB/IP server exporting one device, a USB printer (busid 1-1, one interface of class 7):
+// - port 3240, a USB/IP server exporting a USB printer (busid 1-1, one interface of class 7) and a card reader
+//   (busid 1-2, two interfaces; it is listed only):
 //   OP_REQ_DEVLIST, OP_REQ_IMPORT, and USBIP_CMD_SUBMIT, answered with the device descriptor for
 //   GET_DESCRIPTOR(device) and with no data otherwise;
 // - port 6666, the box's own I/O server, in the framing that UsbipProxyer.doboxio writes and readboxresponse
@@ -60,12 +61,12 @@ namespace Box
                 byte[] head = read(stream, 8);
                 if (getshort(head, 0) == 0x0111 && getshort(head, 2) == 0x8005)//OP_REQ_DEVLIST
                 {
-                    stream.Write(join(opreply(0x0005), putint(1), device(), new byte[] { 7, 1, 2, 0 }));
+                    stream.Write(join(opreply(0x0005), putint(2), device("1-1", 1), new byte[] { 7, 1, 2, 0 }, device("1-2", 2), new byte[] { 0x0b, 0, 0, 0, 3, 0, 0, 0 }));
                 }
                 else if (getshort(head, 0) == 0x0111 && getshort(head, 2) == 0x8003)//OP_REQ_IMPORT
                 {
                     string busid = Encoding.ASCII.GetString(read(stream, 32)).TrimEnd('\0');
-                    stream.Write(busid == "1-1" ? join(opreply(0x0003), device()) : join(opreply(0x0003, 1)));
+                    stream.Write(busid == "1-1" ? join(opreply(0x0003), device("1-1", 1)) : join(opreply(0x0003, 1)));
                 }
                 else if (getint(head, 0) == 1)//USBIP_CMD_SUBMIT
                 {
@@ -121,12 +122,12 @@ namespace Box
         }
 
         //usbip_usb_device: path, busid, busnum, devnum, speed, idVendor, idProduct, bcdDevice, class, subclass, protocol, configuration, configurations, interfaces
-        static byte[] device()
+        static byte[] device(string name, byte interfaces)
         {
             byte[] path = new byte[256], busid = new byte[32];
-            Encoding.ASCII.GetBytes("/sys/devices/platform/box/usb1/1-1").CopyTo(path, 0);
-            Encoding.ASCII.GetBytes("1-1").CopyTo(busid, 0);
-            return join(path, busid, putint(1), putint(2), putint(2), putshort(vendor), putshort(product), putshort(bcddevice), new byte[] { 0, 0, 0, 1, 1, 1 });
+            Encoding.ASCII.GetBytes("/sys/devices/platform/box/usb1/" + name).CopyTo(path, 0);
+            Encoding.ASCII.GetBytes(name).CopyTo(busid, 0);
+            return join(path, busid, putint(1), putint(name[2] - '0' + 1), putint(2), putshort(vendor), putshort(product), putshort(bcddevice), new byte[] { 0, 0, 0, 1, 1, interfaces });
         }
 
         //USB device descriptor, little-endian
