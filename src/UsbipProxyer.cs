@@ -496,14 +496,10 @@ namespace WindowsFormsApplication1
             }
             else
             {
-                offset += usbiprealclient.GetStream().Read(writebackbuf, 0, writebackbuf.Length);
                 //USBIP_RET是48字节头，IN方向的后面跟actual_length字节数据，可能分几次到
-                while (offset < 48 || Util.decodenetworkint(readbuf, 12) == 1 && offset < 48 + Util.decodenetworkint(writebackbuf, 24))
-                {
-                    int readsize = usbiprealclient.GetStream().Read(writebackbuf, offset, writebackbuf.Length - offset);
-                    if (readsize == 0) throw new System.IO.EndOfStreamException();
-                    offset += readsize;
-                }
+                readfull(usbiprealclient.GetStream(), writebackbuf, 0, 48);
+                offset = 48 + (Util.decodenetworkint(readbuf, 12) == 1 ? Util.decodenetworkint(writebackbuf, 24) : 0);
+                readfull(usbiprealclient.GetStream(), writebackbuf, 48, offset - 48);
             }
 
             return writebackbuf.Take(offset).ToArray();
