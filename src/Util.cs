@@ -17,7 +17,6 @@ using System.Web;
 using ZXing;
 using ZXing.Common;
 using System.Windows.Forms;
-using Data = System.Data.DataSet;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -155,7 +154,7 @@ namespace WindowsFormsApplication1
 
 
         //通用的JArray 类型转换函数为dataset
-        internal static Data jarray2dataset(JArray aeraa)
+        internal static DataSet jarray2dataset(JArray aeraa)
         {
 
             DataSet ds = new DataSet();
