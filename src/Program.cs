@@ -51,7 +51,7 @@ namespace WindowsFormsApplication1
                     //如果发现用户没有把东西复制出来就运行了，尝试再次启动exe
                     try
                     {
-                        System.Diagnostics.Process p = System.Diagnostics.Process.Start(exefile);
+                        System.Diagnostics.Process.Start(exefile);
                     }
                     catch (Exception e)
                     {
