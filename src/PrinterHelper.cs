@@ -412,15 +412,15 @@ namespace WindowsFormsApplication1
         //只是个测试用的function
         void test2()
         {
-            using (ManagementObjectSearcher ss = new ManagementObjectSearcher("SELECT * FROM Win32_Printer"))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Printer"))
             {
-                using (ManagementObjectCollection pp = ss.Get())
+                using (ManagementObjectCollection printers = searcher.Get())
                 {
-                    foreach (ManagementObject aa in pp)
+                    foreach (ManagementObject printer in printers)
                     {
-                        if (aa.GetPropertyValue("name").ToString() == this.printdoc.PrinterSettings.PrinterName)
+                        if (printer.GetPropertyValue("name").ToString() == this.printdoc.PrinterSettings.PrinterName)
                         {
-                            foreach (PropertyData pd in aa.Properties)
+                            foreach (PropertyData pd in printer.Properties)
                             {
                                 Util.outmsg(pd.Name + " = " + pd.Value);
                                 if (pd.Value is int)

@@ -154,21 +154,21 @@ namespace WindowsFormsApplication1
 
 
         //通用的JArray 类型转换函数为dataset
-        internal static DataSet jarray2dataset(JArray aeraa)
+        internal static DataSet jarray2dataset(JArray jarray)
         {
 
             DataSet ds = new DataSet();
             DataTable dt = ds.Tables.Add("area");
-            if (aeraa.Count > 0)
+            if (jarray.Count > 0)
             {
-                JObject job = (JObject)aeraa[0];
+                JObject job = (JObject)jarray[0];
                 foreach (JProperty ja in job.Properties())
                 {
                     dt.Columns.Add(ja.Name);
                 }
-                for (int i = 0; i < aeraa.Count; i++)
+                for (int i = 0; i < jarray.Count; i++)
                 {
-                    job = (JObject)aeraa[i];
+                    job = (JObject)jarray[i];
                     DataRow datarow = dt.NewRow();
                     foreach (JProperty ja in job.Properties())
                     {
@@ -209,22 +209,22 @@ namespace WindowsFormsApplication1
 
             if (alladdr == null)
             {
-                long t5 = DateTime.Now.Ticks;
+                long loadstart = DateTime.Now.Ticks;
                 alladdr = ExcelUtil.getallarea();
-                long t3 = DateTime.Now.Ticks;
-                outmsg("load cities used " + (t3 - t5) / 10000 + "ms , total area" + alladdr.Count);
+                long loadend = DateTime.Now.Ticks;
+                outmsg("load cities used " + (loadend - loadstart) / 10000 + "ms , total area" + alladdr.Count);
             }
 
-            long t0 = DateTime.Now.Ticks;
-            foreach (string pp in alladdr)
+            long checkstart = DateTime.Now.Ticks;
+            foreach (string area in alladdr)
             {
-                if (addr.IndexOf(pp) >= 0)
+                if (addr.IndexOf(area) >= 0)
                 {
                     return true;
                 }
             }
-            long t2 = DateTime.Now.Ticks;
-            outmsg("check cities used " + (t2 - t0) / 10000 + "ms , total area" + alladdr.Count);
+            long checkend = DateTime.Now.Ticks;
+            outmsg("check cities used " + (checkend - checkstart) / 10000 + "ms , total area" + alladdr.Count);
             return false;
 
 
@@ -462,14 +462,14 @@ namespace WindowsFormsApplication1
         {
             SelectQuery q = new SelectQuery("Win32_SystemDriver");
             q.Condition = "Name = 'USBIPEnum'";
-            ManagementObjectSearcher s = new ManagementObjectSearcher(q);
-            ManagementObjectCollection s1 = s.Get();
-            foreach (ManagementBaseObject s3 in s1)
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(q);
+            ManagementObjectCollection drivers = searcher.Get();
+            foreach (ManagementBaseObject driver in drivers)
             {
-                Console.Out.WriteLine(s3.Properties["Name"].Value);
+                Console.Out.WriteLine(driver.Properties["Name"].Value);
             }
 
-            if (s1.Count > 0)
+            if (drivers.Count > 0)
                 return true;
             else
                 return false;
