@@ -15,7 +15,7 @@ namespace WindowsFormsApplication1
         public static float barcodescalfactorh = 1.3f;//条码显示位置校正系数
         public static float barcodescalfactorv = 1.0f;//条码显示位置校正系数
         public static float qrcodescalfactor = 3.1f;//条码显示位置校正系数
-        public static float linewightfactor = 0.8f;
+        public static float lineheightfactor = 0.8f;
         PrintDocument printdoc = null;
         List<PrintItem> items = null;
 
@@ -188,7 +188,7 @@ namespace WindowsFormsApplication1
                     pit.setfontsize(minfontsize);
                     SizeF ss = e.Graphics.MeasureString(pit.text, pit.font);
                     SizeF ss1 = ss;
-                    while (ss.Height * linewightfactor < pit.size.Height && ss.Width < pit.size.Width)
+                    while (ss.Height * lineheightfactor < pit.size.Height && ss.Width < pit.size.Width)
                     {
                         pit.setfontsize(pit.font.Size + 0.5f);
                         ss1 = ss;
@@ -237,7 +237,7 @@ namespace WindowsFormsApplication1
                             drawitemtext(new PrintItemText(toprint, new PointF(pit.position.X, nowlinetop))
                                 .setfont(pit.font), e);
                             SizeF ss = e.Graphics.MeasureString(toprint, pit.font);
-                            nowlinetop += ss.Height * linewightfactor;
+                            nowlinetop += ss.Height * lineheightfactor;
                         }
                     }
                     if(nowcop< pit.text.Length)
