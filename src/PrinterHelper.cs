@@ -163,13 +163,13 @@ namespace WindowsFormsApplication1
             }
             else if (pi.type == PrintItem.PrintItemType.RECT)
             {
-                PrintItemRect pim = (PrintItemRect)pi;
-                e.Graphics.DrawRectangle(pim.pen, new Rectangle((int)(pim.position.X), (int)(pim.position.Y), (int)(pim.size.Width), (int)(pim.size.Height)));
+                PrintItemRect pir = (PrintItemRect)pi;
+                e.Graphics.DrawRectangle(pir.pen, new Rectangle((int)(pir.position.X), (int)(pir.position.Y), (int)(pir.size.Width), (int)(pir.size.Height)));
             }
             else if (pi.type==PrintItem.PrintItemType.LINE)
             {
-                PrintItemLine pim = (PrintItemLine)pi;
-                e.Graphics.DrawLine(pim.pen, pim.position, pim.end);
+                PrintItemLine pil = (PrintItemLine)pi;
+                e.Graphics.DrawLine(pil.pen, pil.position, pil.end);
             }
 
         }
