@@ -44,10 +44,9 @@ namespace WindowsFormsApplication1
             UsbipProxyer.boxip = boxip;
             stoped = false;
             
-            System.Net.IPAddress ipa = new System.Net.IPAddress(new byte[] { 127, 0, 0, 1 });
             if (listener == null)
             {
-                listener = new TcpListener(ipa, port);
+                listener = new TcpListener(IPAddress.Loopback, port);
                 listener.Start();
                 Util.outmsg("listen at localhost " + port);
             }

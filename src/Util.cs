@@ -212,7 +212,7 @@ namespace WindowsFormsApplication1
                 long loadstart = DateTime.Now.Ticks;
                 alladdr = ExcelUtil.getallarea();
                 long loadend = DateTime.Now.Ticks;
-                outmsg("load cities used " + (loadend - loadstart) / 10000 + "ms , total area" + alladdr.Count);
+                outmsg("load cities used " + (loadend - loadstart) / TimeSpan.TicksPerMillisecond + "ms , total area" + alladdr.Count);
             }
 
             long checkstart = DateTime.Now.Ticks;
@@ -224,7 +224,7 @@ namespace WindowsFormsApplication1
                 }
             }
             long checkend = DateTime.Now.Ticks;
-            outmsg("check cities used " + (checkend - checkstart) / 10000 + "ms , total area" + alladdr.Count);
+            outmsg("check cities used " + (checkend - checkstart) / TimeSpan.TicksPerMillisecond + "ms , total area" + alladdr.Count);
             return false;
 
 
@@ -627,7 +627,7 @@ namespace WindowsFormsApplication1
 
         public static long gettimestamp()
         {
-            return (DateTime.Now.Ticks - new DateTime(1970, 1, 1).Ticks) / 10000000;
+            return (DateTime.Now.Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerSecond;
         }
 
 
